@@ -220,11 +220,12 @@ namespace YargDrumClickTrack.Audio
                 if (outChannel < 0) outChannel = settings.OutputChannelDefault?.Value ?? -1;
 
                 // Output channels 1–30 map to speaker pairs (n+1)/2, shifted into the flag bits
-                // from bit 24. Channels 1 and 2 give 1, channels 3 and 4 give 2.
+                // from bit 24. Channels 1 and 2 give 1, channels 3 and 4 give 2. The mask covers
+                // all four pair bits, as ChannelFlags changes only the masked ones.
                 if (outChannel >= 1 && outChannel <= 30)
                 {
                     var flags = (BassFlags)((outChannel + 1) / 2 << 24);
-                    Bass.ChannelFlags(channel, flags, BassFlags.SpeakerFront);
+                    Bass.ChannelFlags(channel, flags, (BassFlags)(0xF << 24));
                 }
             }
             catch
