@@ -1,12 +1,14 @@
 // The game's part, played by a console program: it loads the plug-in as BepInEx does and drives
 // the game's settings and Song Setup menus. The stand-in BASS prints a line for each click it plays.
-// Arguments: <click volume 0..1> <on|off>
+// Arguments: <click volume 0..1> <on|off> <bpm> <beats per measure> <seconds>
 using System;
 using System.Globalization;
 using System.Linq;
 using ManagedBass;
 using UnityEngine;
+using YARG.Core.Chart;
 using YARG.Core.Game;
+using YARG.Gameplay;
 using YARG.Gameplay.HUD;
 using YARG.Localization;
 using YARG.Menu.DifficultySelect;
@@ -19,6 +21,9 @@ using YargDrumClickTrack;
 
 float volume = args.Length > 0 ? float.Parse(args[0], CultureInfo.InvariantCulture) : 0.5f;
 bool clickTrackOn = args.Length <= 1 || args[1] == "on";
+double bpm = args.Length > 2 ? double.Parse(args[2], CultureInfo.InvariantCulture) : 120;
+int beatsPerMeasure = args.Length > 3 ? int.Parse(args[3]) : 4;
+double seconds = args.Length > 4 ? double.Parse(args[4], CultureInfo.InvariantCulture) : 2;
 
 Bass.Init();
 // A fixed profile id, so that a second run sees what the first saved.
@@ -63,6 +68,28 @@ Press("Back");
 PrintMenu("Song Setup for player 0");
 
 SettingsManager.SaveSettings();
+
+// The song: a measure line at each bar, strong on the other beats, weak halfway between beats.
+var chart = new SongChart();
+double beatSeconds = 60 / bpm;
+for (int beat = 0; beat * beatSeconds < seconds; beat++)
+{
+    chart.SyncTrack.Beatlines.Add(new Beatline(beat % beatsPerMeasure == 0 ? BeatlineType.Measure : BeatlineType.Strong, beat * beatSeconds));
+    if ((beat + 0.5) * beatSeconds < seconds)
+    {
+        chart.SyncTrack.Beatlines.Add(new Beatline(BeatlineType.Weak, (beat + 0.5) * beatSeconds));
+    }
+}
+
+Console.WriteLine($"Playing {seconds} s at {bpm} bpm in {beatsPerMeasure}, {chart.SyncTrack.Beatlines.Count} beatlines: " +
+    string.Join(", ", chart.SyncTrack.Beatlines.Select(line => $"{line.Type} {line.Time:0.###}")));
+var game = new GameObject("GameManager").AddComponent<GameManager>();
+game.Chart = chart;
+while (game.SongTime < seconds)
+{
+    game.Update();
+}
+
 UnityEngine.Object.Destroy(pluginObject);
 
 void PrintMenu(string title)
