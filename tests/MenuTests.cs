@@ -60,30 +60,7 @@ namespace YargDrumClickTrack.Tests
         }
 
         [Fact]
-        public void ChangingTheVolumeSettingSetsEngineAndConfigAndPreviewsOnlyWhileTheMenuIsOpen()
-        {
-            var setting = (VolumeSetting)SettingsManager.GetSettingByName("ClickTrackVolume");
-            var menu = new GameObject("SettingsMenu").AddComponent<SettingsMenu>();
-            try
-            {
-                Thread.Sleep(250);
-                Assert.Single(TestGame.Plays(() => setting.Value = 0.6f));
-                Assert.Equal(0.6f, Plugin.AudioEngine.Volume);
-                Assert.Equal(0.6f, TestGame.VolumeEntry.Value);
-
-                menu.gameObject.SetActive(false);
-                Thread.Sleep(250);
-                Assert.Empty(TestGame.Plays(() => setting.Value = 0.7f));
-            }
-            finally
-            {
-                menu.gameObject.SetActive(false);
-                setting.Value = 1f;
-            }
-        }
-
-        [Fact]
-        public void PreviewClicksAreAtMostOnePer220Milliseconds()
+        public void ChangingTheVolumeSettingSetsEngineAndConfigAndPreviewsAtMostOncePer220MsWhileTheMenuIsOpen()
         {
             var setting = (VolumeSetting)SettingsManager.GetSettingByName("ClickTrackVolume");
             var menu = new GameObject("SettingsMenu").AddComponent<SettingsMenu>();
@@ -92,12 +69,18 @@ namespace YargDrumClickTrack.Tests
                 Thread.Sleep(250);
                 Assert.Single(TestGame.Plays(() =>
                 {
-                    setting.Value = 0.2f;
-                    setting.Value = 0.3f;
+                    setting.Value = 0.5f;
+                    setting.Value = 0.6f;
                 }));
+                Assert.Equal(0.6f, Plugin.AudioEngine.Volume);
+                Assert.Equal(0.6f, TestGame.VolumeEntry.Value);
 
                 Thread.Sleep(250);
                 Assert.Single(TestGame.Plays(() => setting.Value = 0.4f));
+
+                menu.gameObject.SetActive(false);
+                Thread.Sleep(250);
+                Assert.Empty(TestGame.Plays(() => setting.Value = 0.7f));
             }
             finally
             {
