@@ -18,12 +18,10 @@ namespace BepInEx
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     /// <summary>The base of every plug-in: a logger named after it and its config file.</summary>
