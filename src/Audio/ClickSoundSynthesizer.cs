@@ -105,10 +105,10 @@ public static class ClickSoundSynthesizer
             hpState = highPassNoise;
 
             // With a 1.35 ms time constant the knock is down to about 2.5% after 5 ms.
-            double highProneDecay = Math.Exp(-milliseconds / 1.35);
+            double knockDecay = Math.Exp(-milliseconds / 1.35);
 
             // Final mix: the body dominates; the noise layer is a short top-end dab.
-            double voice = attack * (body + noiseAmount * highPassNoise * highProneDecay);
+            double voice = attack * (body + noiseAmount * highPassNoise * knockDecay);
             buffer[i] = (float)voice;
         }
 
@@ -173,9 +173,8 @@ public static class ClickSoundSynthesizer
         // The seed fixes the noise per accent, so every render of the same preset and accent is
         // identical.
         var noiseRandom = new Random(1129273154 ^ (int)accent);
-        // This multiplies highFrequencyHz and is not used as a frequency itself. For Measure the
-        // extra partial sits at 1268 × 2.13 ≈ 2701 Hz.
-        double metalWobbleHz = 2.13;
+        // For Measure the extra partial sits at 1268 × 2.13 ≈ 2701 Hz.
+        double metalWobbleRatio = 2.13;
         double attackRampSamples = SampleRate * 0.00025;
         for (var i = 0; i < sampleCount; i++)
         {
@@ -187,7 +186,7 @@ public static class ClickSoundSynthesizer
             // high tone and a burst of noise add the strike.
             double tone1 = Math.Tanh(1.9 * Math.Sin(2.0 * Math.PI * lowFrequencyHz * seconds));
             double tone2 = Math.Tanh(1.9 * Math.Sin(2.0 * Math.PI * highFrequencyHz * seconds));
-            double wobble = 0.28 * Math.Sin(2.0 * Math.PI * (highFrequencyHz * metalWobbleHz) * seconds) * Math.Exp(-milliseconds / 5.5);
+            double wobble = 0.28 * Math.Sin(2.0 * Math.PI * (highFrequencyHz * metalWobbleRatio) * seconds) * Math.Exp(-milliseconds / 5.5);
             double metalNoise = (noiseRandom.NextDouble() * 2.0 - 1.0) * 0.35 * Math.Exp(-milliseconds / 1.0);
 
             double envelope = Math.Exp(-Math.Pow(milliseconds / bodyMs, 1.35));
