@@ -192,7 +192,7 @@ public static class ClickSoundSynthesizer
             double envelope = Math.Exp(-Math.Pow(milliseconds / bodyMs, 1.35));
             // wobble and metalNoise are added outside the body envelope and decay on their own,
             // shorter time constants.
-            double voice = ((0.58 * tone1 + 0.42 * tone2) * envelope + wobble + metalNoise);
+            double voice = (0.58 * tone1 + 0.42 * tone2) * envelope + wobble + metalNoise;
             buffer[i] = (float)(attack * voice);
         }
 
@@ -233,7 +233,7 @@ public static class ClickSoundSynthesizer
             noiseState += 0.5 * (rawNoise - noiseState);
             double crackle = 0.65 * noiseState * Math.Exp(-milliseconds / 1.8);
 
-            double voice = (toneLow + toneHigh + crackle);
+            double voice = toneLow + toneHigh + crackle;
             buffer[i] = (float)(attack * voice);
         }
 

@@ -92,7 +92,7 @@ namespace YargDrumClickTrack.Patches
                     lastNavigatable = items[items.Count - 1];
                 }
 
-                var modifierItemInstance = UnityEngine.Object.Instantiate<ModifierItem>(modifierItemPrefab, container);
+                var modifierItemInstance = UnityEngine.Object.Instantiate(modifierItemPrefab, container);
                 // Capturing the id ties the callback to the player this menu was built for, not to
                 // whoever is current when it fires.
                 var profileId = profile.Id;
