@@ -37,7 +37,7 @@ namespace YargDrumClickTrack.Patches
         /// These flags are set only after a successful insert or when the entry is already present.
         /// A failed attempt is retried on the next LoadSettings.
         /// </summary>
-        private static bool _tabsInjected;
+        private static bool _soundTabInjected;
         private static bool _quickSettingsInjected;
         private static long _lastPreviewTickMs;
 
@@ -57,7 +57,7 @@ namespace YargDrumClickTrack.Patches
 
         public static void EnsureInjectedIntoSoundTab()
         {
-            if (_tabsInjected)
+            if (_soundTabInjected)
             {
                 return;
             }
@@ -85,7 +85,7 @@ namespace YargDrumClickTrack.Patches
                 {
                     if (settingsMetadata[i] is FieldMetadata field && field.FieldName == ClickTrackVolumeSettingName)
                     {
-                        _tabsInjected = true;
+                        _soundTabInjected = true;
                         return;
                     }
                 }
@@ -115,7 +115,7 @@ namespace YargDrumClickTrack.Patches
                     settingsMetadata.Add(clickTrackMeta);
                 }
 
-                _tabsInjected = true;
+                _soundTabInjected = true;
                 Plugin.Log?.LogInfo("Registered 'Click Track Volume' in Settings -> Sound -> Volume.");
             }
             catch (Exception ex)
